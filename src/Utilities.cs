@@ -11,7 +11,7 @@ namespace UBIK.Interface.Module.SAP
         /// returned as it is, without quotes. Other objects list only their non-null public
         /// properties, each written with ToString.
         /// </summary>
-        public static string ToVBExpression(object obj)
+        public static string ToVBExpression(this object obj)
         {
             if (obj == null)
             {
@@ -75,7 +75,7 @@ namespace UBIK.Interface.Module.SAP
         /// The object graph must be serializable for BinaryFormatter. On failure a trace assertion
         /// is raised and the exception is rethrown.
         /// </summary>
-        public static byte[] ToBinary(object obj)
+        public static byte[] ToBinary(this object obj)
         {   
             MemoryStream ms = null;
             byte[] buffer = null;
@@ -103,7 +103,7 @@ namespace UBIK.Interface.Module.SAP
         /// <summary>
         /// Inverse of ToBinary. A null buffer throws at Write.
         /// </summary>
-        public static object FromBinary(byte[] buffer)
+        public static object FromBinary(this byte[] buffer)
         {
             MemoryStream ms = null;
             object obj = null;

@@ -88,6 +88,27 @@ namespace UBIK.Interface.Module.SAP.Designers
             cbSAPParameter.ItemsSource = m_currentArguments;
         }
 
+        /// <summary>
+        /// A module is exposed when it is a public, non-abstract subclass of SAPModule.
+        /// </summary>
+        private bool IsExposedModule(Type type)
+        {
+            return type.IsPublic && !type.IsAbstract && type.IsSubclassOf(typeof(SAPModule));
+        }
+
+        /// <summary>
+        /// A method is executable when it is public, takes the argument dictionary and returns the
+        /// result dictionary: the form that InvokeSAPMethod invokes by name.
+        /// </summary>
+        private bool IsExecutableMethod(MethodInfo method)
+        {
+            ParameterInfo[] parameters = method.GetParameters();
+            return method.IsPublic
+                && parameters.Length == 1
+                && parameters[0].ParameterType == typeof(Dictionary<string, SAPArgumentItem>)
+                && method.ReturnType == typeof(Dictionary<Type, object>);
+        }
+
         #endregion
 
         #region Event Methods
