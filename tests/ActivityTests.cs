@@ -25,16 +25,19 @@ namespace UBIK.Interface.Module.SAP.Tests
             Assert.Equal("Creation of an SAP Scope", exports["CreateSAPScope"]["Description"]);
         }
 
-        [Fact]
-        public void FormatLeadingZerosPadsAnId()
+        [Theory]
+        [InlineData("4711", 8, "00004711")]
+        [InlineData("4711", 4, "4711")]
+        [InlineData(null, 8, null)]
+        public void FormatLeadingZerosPadsAnId(string input, int length, string output)
         {
             var outputs = WorkflowInvoker.Invoke((Activity)new FormatLeadingZeros
             {
-                Input = new InArgument<string>("4711"),
-                Length = new InArgument<int>(8)
+                Input = new InArgument<string>(input),
+                Length = new InArgument<int>(length)
             });
 
-            Assert.Equal("00004711", outputs["Output"]);
+            Assert.Equal(output, outputs["Output"]);
         }
 
         [Fact]

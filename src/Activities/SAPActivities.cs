@@ -36,7 +36,7 @@ namespace UBIK.Interface.Module.SAP.Activities
             string output = null;
             var length = Length.Get(context);
             var input = Input.Get(context);
-            if (input != null && length > input.Length)
+            if (input != null && length >= input.Length)
             {
                 output = input.PadLeft(length, '0');
             }
