@@ -2,9 +2,7 @@
 // serves. It holds only the members that the plug-in, the example and the tests call, with the real
 // signatures. A run caches metadata down the tree, then executes the root and the children it
 // schedules one at a time. Argument and variable values stay on their objects, one run at a time.
-using System.Collections;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
 using System.Linq;
 using System.Reflection;
 
