@@ -38,7 +38,7 @@ namespace UBIK.Interface.Module.SAP
             m_user = user;
             m_password = password;
             m_credentials = new NetworkCredential(m_user, m_password);
-            m_cookieContainer = new CookieContainer();
+            m_cookieContainer = container;
         }
 
         public string URI

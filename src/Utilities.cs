@@ -23,7 +23,7 @@ namespace UBIK.Interface.Module.SAP
 
             if (obj.GetType().IsArray)
             {
-                object[] array = obj as object[];
+                object[] array = ((Array)obj).Cast<object>().ToArray();
 
                 string listItems = "";
                 string arrayType = "";

@@ -17,6 +17,7 @@ namespace UBIK.Interface.Module.SAP.Tests
                 new Equipment { Number = "UBIKObject.Name" }.ToVBExpression());
             Assert.Equal("New System.String () { \"4711\", UBIKObject.Name }",
                 new object[] { "\"4711\"", "UBIKObject.Name" }.ToVBExpression());
+            Assert.StartsWith("New System.Int32 () { ", new[] { 4711 }.ToVBExpression());
         }
 
         [Fact]

@@ -67,8 +67,6 @@ namespace UBIK.Interface.Module.SAP.Activities
         public bool IsSessionEnd { get; set; }
         #endregion
 
-        private SAPScopeProperty m_scope;
-
         #region Overrides
         protected override void CacheMetadata(NativeActivityMetadata metadata)
         {
@@ -91,11 +89,11 @@ namespace UBIK.Interface.Module.SAP.Activities
         {
             bool result = false;
             //Retrieve SAP Scope Property
-            m_scope = context.Properties.Find("SAPScopeProperty") as SAPScopeProperty;
+            SAPScopeProperty scope = context.Properties.Find("SAPScopeProperty") as SAPScopeProperty;
             var type = Module;
             var methodName = Method;
-            var module = Activator.CreateInstance(type, new object[] { m_scope.URI, m_scope.Credentials }) as SAPInterface.SAPModule;
-            module.CookieContainer = m_scope.CookieContainer;
+            var module = Activator.CreateInstance(type, new object[] { scope.URI, scope.Credentials }) as SAPInterface.SAPModule;
+            module.CookieContainer = scope.CookieContainer;
             module.IsSessionStart = IsSessionStart;
             module.IsSessionEnd = IsSessionEnd;
             Dictionary<string, SAPInterface.SAPArgumentItem> arguments =

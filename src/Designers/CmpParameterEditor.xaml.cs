@@ -124,7 +124,7 @@ namespace UBIK.Interface.Module.SAP.Designers
                 if (m_arrayMode)
                     m_itemType = m_itemType.GetElementType();
                 
-                if (value == typeof(string))
+                if (m_itemType == typeof(string))
                 {
                     m_itemType = typeof(StringEditObject);
                 }
@@ -149,9 +149,8 @@ namespace UBIK.Interface.Module.SAP.Designers
         private object createItem(DataRow dr = null)
         {
             // The item type needs a public parameterless constructor. Row cells are assigned to
-            // properties by position, and blank text becomes null. Any failure, such as text
-            // assigned to a non-string property, is swallowed and the partly filled item is
-            // returned.
+            // properties by position, converted to the property's type, and blank text becomes
+            // null. Any failure is swallowed and the partly filled item is returned.
             object result = Activator.CreateInstance(m_itemType);
             try
             {
@@ -164,7 +163,10 @@ namespace UBIK.Interface.Module.SAP.Designers
                         if (o is string && string.IsNullOrWhiteSpace(o as string))
                             propertyList[i++].SetValue(result, null, null);
                         else
-                            propertyList[i++].SetValue(result, o, null);
+                        {
+                            PropertyInfo property = propertyList[i++];
+                            property.SetValue(result, TypeDescriptor.GetConverter(property.PropertyType).ConvertFromString(o as string), null);
+                        }
                     }
                 }
             }
@@ -328,7 +330,16 @@ namespace UBIK.Interface.Module.SAP.Designers
                 value = string.IsNullOrWhiteSpace(value) ? null : value;
 
                 // DisplayIndex matches property order only because column reordering is disabled.
-                m_itemType.GetProperties()[e.Column.DisplayIndex].SetValue(this.InternalItems[e.Row.GetIndex()], value, null);
+                PropertyInfo property = m_itemType.GetProperties()[e.Column.DisplayIndex];
+                try
+                {
+                    property.SetValue(this.InternalItems[e.Row.GetIndex()], value == null ? null : TypeDescriptor.GetConverter(property.PropertyType).ConvertFromString(value), null);
+                }
+                catch (Exception)
+                {
+                    // Text that does not convert to the property's type keeps the cell in edit mode.
+                    e.Cancel = true;
+                }
 
                 // Filling the last row in array mode appends a new blank row, so one free row
                 // always stays at the end.

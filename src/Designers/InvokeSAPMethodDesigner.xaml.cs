@@ -1,6 +1,7 @@
 using SAPInterface;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Reflection;
@@ -70,7 +71,8 @@ namespace UBIK.Interface.Module.SAP.Designers
 
         private void LoadParameterList()
         {
-            m_parameterList = new Dictionary<string, CmpParameterEditor>();
+            if (string.IsNullOrEmpty(m_currentModule) || string.IsNullOrEmpty(m_currentMethod))
+                return;
             Type t = m_moduleList[m_currentModule];
             string name = "M" + m_currentMethod;
             object obj = Activator.CreateInstance(t);
@@ -132,11 +134,13 @@ namespace UBIK.Interface.Module.SAP.Designers
         private void cbSAPModule_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             m_currentModule = cbSAPModule.SelectedItem as string;
+            m_parameterList = new Dictionary<string, CmpParameterEditor>();
         }
 
         private void cbSAPMethod_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             m_currentMethod = cbSAPMethod.SelectedItem as string;
+            m_parameterList = new Dictionary<string, CmpParameterEditor>();
         }
 
         private void cbSAPParameter_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -230,7 +234,7 @@ namespace UBIK.Interface.Module.SAP.Designers
                 {
                     if (type.IsArray)
                     {
-                        result.SetItems(parameter.Value.Value as object[]);
+                        result.SetItems(((Array)parameter.Value.Value).Cast<object>().ToArray());
                     }
                     else
                     {
@@ -254,7 +258,8 @@ namespace UBIK.Interface.Module.SAP.Designers
         private void SaveSettings()
         {
             ConstructArguments(false);
-            this.ModelItem.Properties["Module"].SetValue(m_moduleList[m_currentModule]);
+            if (!string.IsNullOrEmpty(m_currentModule))
+                this.ModelItem.Properties["Module"].SetValue(m_moduleList[m_currentModule]);
             this.ModelItem.Properties["Method"].SetValue(m_currentMethod);
             if (m_currentArguments != null)
             {
@@ -308,6 +313,8 @@ namespace UBIK.Interface.Module.SAP.Designers
             string userName = GetConnectionForm().User;
             string password = GetConnectionForm().Password;
             string uri = GetConnectionForm().URI;
+            if (string.IsNullOrEmpty(m_currentModule) || string.IsNullOrEmpty(m_currentMethod))
+                return;
             LoadParameterList();
             ConstructArguments(true);
             Type type = m_moduleList[m_currentModule];

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -58,7 +59,7 @@ namespace UBIK.Interface.Module.SAP.Designers
                 componentArrayEditor.ItemType = result.Key;
                 if (result.Key.IsArray)
                 {
-                    componentArrayEditor.SetItems(result.Value as object[]);                        
+                    componentArrayEditor.SetItems(((Array)result.Value).Cast<object>().ToArray());                        
                 }
                 else
                 {
@@ -99,7 +100,7 @@ namespace UBIK.Interface.Module.SAP.Designers
         {
             if (ExecuteClicked != null)
             {
-                ExecuteClicked(ExecuteClicked, e);
+                ExecuteClicked(this, e);
             }
         }
     }
