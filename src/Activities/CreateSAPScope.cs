@@ -59,7 +59,7 @@ namespace UBIK.Interface.Module.SAP.Activities
         protected override void Execute(NativeActivityContext context)
         {
             bool result = false;
-            context.Properties.Add("SAPScopeProperty", new SAPScopeProperty(ServerURI, UserName, Password, new CookieContainer()));
+            context.Properties.Add(SAPScopeProperty.Name, new SAPScopeProperty(ServerURI, UserName, Password, new CookieContainer()));
             if (Activities.Count > 0)
             {
 

@@ -71,7 +71,7 @@ namespace UBIK.Interface.Module.SAP.Activities
         protected override void CacheMetadata(NativeActivityMetadata metadata)
         {
             bool success = false;
-            var parent = this as Activity;
+            Activity parent = this;
             do
             {
                 parent = parent.GetType().GetProperty("Parent", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(parent, null) as Activity;
@@ -89,10 +89,8 @@ namespace UBIK.Interface.Module.SAP.Activities
         {
             bool result = false;
             //Retrieve SAP Scope Property
-            SAPScopeProperty scope = context.Properties.Find("SAPScopeProperty") as SAPScopeProperty;
-            var type = Module;
-            var methodName = Method;
-            var module = Activator.CreateInstance(type, new object[] { scope.URI, scope.Credentials }) as SAPInterface.SAPModule;
+            SAPScopeProperty scope = context.Properties.Find(SAPScopeProperty.Name) as SAPScopeProperty;
+            var module = Activator.CreateInstance(Module, new object[] { scope.URI, scope.Credentials }) as SAPInterface.SAPModule;
             module.CookieContainer = scope.CookieContainer;
             module.IsSessionStart = IsSessionStart;
             module.IsSessionEnd = IsSessionEnd;
@@ -100,7 +98,7 @@ namespace UBIK.Interface.Module.SAP.Activities
                 Convert.FromBase64String(InArguments.Get(context)).FromBinary() as Dictionary<string, SAPInterface.SAPArgumentItem>;
             EvaluateArguments(context, arguments);
 
-            Dictionary<Type, object> results = type.InvokeMember(methodName, BindingFlags.InvokeMethod, null, module, new object[] { (object)arguments }) as Dictionary<Type, object>;
+            Dictionary<Type, object> results = Module.InvokeMember(Method, BindingFlags.InvokeMethod, null, module, new object[] { arguments }) as Dictionary<Type, object>;
             OutArguments.Set(context, results);
             Result.Set(context, result);
         }
