@@ -302,7 +302,7 @@ namespace UBIK.Interface.Module.SAP.Designers
             bool result = true;
             foreach (string s in getPropertyValues(obj))
             {
-                result &= string.IsNullOrWhiteSpace(s as string);
+                result &= string.IsNullOrWhiteSpace(s);
             }
 
             return result;

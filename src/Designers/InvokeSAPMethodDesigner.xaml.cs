@@ -42,8 +42,7 @@ namespace UBIK.Interface.Module.SAP.Designers
         private void LoadClassList()
         {
             m_moduleList = new Dictionary<string, Type>();
-            SAPModule module = new SAPModule();
-            foreach(Type t in module.GetType().Assembly.GetTypes())
+            foreach(Type t in typeof(SAPModule).Assembly.GetTypes())
             {
                 if (typeof(SAPModule).IsAssignableFrom(t) && IsExposedModule(t))
                 {
@@ -275,13 +274,12 @@ namespace UBIK.Interface.Module.SAP.Designers
                 string value = parameter.Value.VBExpression;
                 if (immediateEvaluation)
                 {
-                    object temp = Invoker.Evaluate<object, object>(null, value, 
+                    m_currentArguments[parameter.Key].Value = Invoker.Evaluate<object, object>(null, value, 
                         new List<Assembly>(new Assembly[]{
                             typeof(SAPArgumentItem).Assembly,
                             typeof(BaseClass).Assembly, 
                             typeof(IBaseClass).Assembly}),
                         null);
-                    m_currentArguments[parameter.Key].Value = temp;
                 }
                 else
                 {
