@@ -23,7 +23,7 @@ namespace UBIK.Interface.Module.SAP
 
             if (obj.GetType().IsArray)
             {
-                object[] array = ((Array)obj).Cast<object>().ToArray();
+                Array array = (Array)obj;
 
                 string listItems = "";
                 string arrayType = "";
